@@ -19,6 +19,9 @@ using System.Runtime.InteropServices;
 // COM, set the ComVisible attribute to true on that type.
 [assembly: ComVisible(false)]
 
+// The tests reach the program's internal classes.
+[assembly: InternalsVisibleTo("UpdateFirmware.Tests")]
+
 // The following GUID is for the ID of the typelib if this project is exposed to COM
 [assembly: Guid("FBDC2EFC-841F-4F84-8992-EB8B8413C921")]
 

@@ -801,6 +801,7 @@ namespace UpdateFirmware
             if (!ReferenceEquals(this.enterDFUMenuItem, e.ClickedItem) &&
                 !ReferenceEquals(this.leaveDFUMenuItem, e.ClickedItem) &&
                 !ReferenceEquals(this.validateComponentsMenuItem, e.ClickedItem) &&
+                !ReferenceEquals(this.rebootMenuItem, e.ClickedItem) &&
                 !ReferenceEquals(this.readOtpMemoryMenuItem, e.ClickedItem))
             {
                 this.ClearCurrentDevice();
@@ -1036,7 +1037,7 @@ namespace UpdateFirmware
                 {
                     foreach (AirBarFirmware firmware in this.All) firmware.Dispose();
                 }
-                this.All = AirBarFirmware.Load(this.Path, true);
+                this.All = AirBarFirmware.Load(this.Path, ApplicationArguments.DevMode);
                 if (this.Current != null)
                 {
                     int index = this.All.IndexOf(this.Current);
