@@ -103,7 +103,7 @@ namespace UpdateFirmware
 
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return Version.GetHashCode();
         }
 
         public override string ToString()
@@ -972,9 +972,9 @@ namespace UpdateFirmware
             {
                 // Takes the last run of digits and dots in the file name as the version, so
                 // "Package_v2.1.0" gives 2.1.0. A lone "." or blank piece is skipped. When no
-                // piece qualifies, Last throws and Load returns an empty collection. A piece that
-                // fails Version.TryParse, such as "3", leaves 0.0.
-                if (Version.TryParse(Regex.Split(System.IO.Path.GetFileNameWithoutExtension(Name), @"[^0-9\.]+").Last(c => (c != ".") && (c.Trim() != "")), out Version result))
+                // piece qualifies, or the piece fails Version.TryParse, such as "3", the version
+                // stays 0.0.
+                if (Version.TryParse(Regex.Split(System.IO.Path.GetFileNameWithoutExtension(Name), @"[^0-9\.]+").LastOrDefault(c => (c != ".") && (c.Trim() != "")), out Version result))
                 {
                     Version = result;
                 }

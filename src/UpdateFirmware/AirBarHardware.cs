@@ -123,7 +123,7 @@ namespace UpdateFirmware
 
         public override int GetHashCode()
         {
-            return text.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(text);
         }
 
         public override string ToString()

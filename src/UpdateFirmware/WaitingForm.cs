@@ -112,7 +112,7 @@ namespace UpdateFirmware
                     this.CloseForm(DialogResult.OK);
                     if (e.Result == AirBarDevice.ValidationResult.Success)
                     {
-                        MessageBox.Show(this, "No errors were found.", "Validate Devices", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        this.ShowMessage("No errors were found.", "Validate Devices", MessageBoxIcon.Asterisk);
                     }
                     else if (e.Result == AirBarDevice.ValidationResult.Fail)
                     {
@@ -169,7 +169,7 @@ namespace UpdateFirmware
                         // The bus direction summary is added on every Fail, even when no error
                         // flags are set.
                         builder.Append(string.Format("\n\nBuses:\n Horizontal-->Vertical: {0}\n Vertical-->Horizontal: {1}", e.Direction ? "OK" : "FAIL", e.Opposite ? "OK" : "FAIL"));
-                        MessageBox.Show(this, builder.ToString(), "Validate Devices", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        this.ShowMessage(builder.ToString(), "Validate Devices", MessageBoxIcon.Hand);
                     }
                 })),
                 handler2 ?? (handler2 = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
@@ -199,7 +199,7 @@ namespace UpdateFirmware
                 handler ?? (handler = new EventHandler<AirBarDevice.OtpEventArgs>(delegate(object o, AirBarDevice.OtpEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
-                    MessageBox.Show(this, OtpString.FromBytes(e.Memory.Bytes, true).ToString(), "OTP Memory", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    this.ShowMessage(OtpString.FromBytes(e.Memory.Bytes, true).ToString(), "OTP Memory", MessageBoxIcon.Asterisk);
                 })),
                 handler2 ?? (handler2 = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
@@ -243,20 +243,20 @@ namespace UpdateFirmware
             AirBarDevice.Threads.AsyncLoadDevices(
                 handler ?? (handler = new EventHandler<AirBarDevice.DevicesEventArgs>(delegate(object o, AirBarDevice.DevicesEventArgs e)
                 {
-                    // The dialog is closed before the callback hands over the list.
-                    this.CloseForm(DialogResult.OK);
+                    // The callback hands over the list before the dialog is closed.
                     callback(e.Devices);
+                    this.CloseForm(DialogResult.OK);
                 })),
                 handler2 ?? (handler2 = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
-                    this.CloseForm(DialogResult.OK);
                     callback(e.Devices);
+                    this.CloseForm(DialogResult.OK);
                 })),
                 handler3 ?? (handler3 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
+                    callback(new AirBarDevice[0]);
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                    callback(new AirBarDevice[0]);
                 }))
             );
         }

@@ -1,7 +1,13 @@
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using UpdateFirmware;
 using Xunit;
 
@@ -25,6 +31,8 @@ namespace UpdateFirmware.Tests
             Assert.Equal(2, devices.Length);
             Assert.False(devices[0].IsDfu);
             Assert.Equal(new AirBarHardware("Aldatro AirBar 15.6", "A"), devices[0].Hardware);
+            // A model that differs only in letter case is the same key.
+            Assert.Single(new HashSet<AirBarHardware> { devices[0].Hardware, new AirBarHardware("ALDATRO AIRBAR 15.6", "a") });
             Assert.Equal(new Version(1, 2, 0), devices[0].FirmwareVersion);
             Assert.Equal("Aldatro AirBar 15.6 (A) - Version: 1.2.0 - Serial: 0001", devices[0].Text);
             Assert.Equal("AirBar 15.6 - Version: 1.2.0", devices[0].ShortText);
@@ -74,6 +82,55 @@ namespace UpdateFirmware.Tests
             outcome = new Outcome();
             AirBarDevice.Threads.AsyncReload(devices[1], outcome.On<AirBarDevice.AsyncEventArgs>("completed"), outcome.On<AirBarDevice.ExceptionEventArgs>("exception"));
             Assert.Contains("0002", outcome.Wait<AirBarDevice.ExceptionEventArgs>("exception").Exception.Message);
+        }
+
+        /// <summary>
+        /// Right-clicks the second of two listed units in the main window and chooses Reboot.
+        /// </summary>
+        [Fact]
+        public void RebootFromTheMenuOfOneOfSeveralUnitsRestartsThatUnit()
+        {
+            TwoUnits();
+            ApplicationArguments.Read(new[] { "-dev", Folder });
+            var delivered = new ConcurrentQueue<EventArgs>();
+
+            var thread = new Thread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    AirBarDevice.Threads.SyncObject = new Recorder(form, delivered);
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += (sender, e) =>
+                    {
+                        var boxes = (IList)Field(form, "deviceCheckBoxes");
+                        if (boxes.Count != 2)
+                        {
+                            return;
+                        }
+
+                        timer.Stop();
+                        var box = (Control)boxes[1];
+                        Cursor.Position = box.Parent.PointToScreen(new Point(box.Left + 5, box.Top + box.Height / 2));
+                        ((ContextMenuStrip)Field(form, "contextMenu")).Show(box, 5, box.Height / 2);
+                        ((ToolStripItem)Field(form, "rebootMenuItem")).PerformClick();
+                        form.Close();
+                    };
+                    timer.Start();
+                    Application.Run(form);
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the main window did not close");
+
+            var rebooted = delivered.OfType<AirBarDevice.AsyncEventArgs>().Single();
+            Assert.Equal("0002", rebooted.Devices.Single().SerialNumber);
+        }
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
         [Fact]
@@ -197,6 +254,27 @@ namespace UpdateFirmware.Tests
 
             first.Wait<AirBarDevice.DevicesEventArgs>("result");
             Assert.Equal(new[] { AirBarDevice.Empty }, outcome.Wait<AirBarDevice.AsyncEventArgs>("completed").Devices);
+        }
+
+        /// <summary>
+        /// Records each result that reaches the main window.
+        /// </summary>
+        private sealed class Recorder : ISyncObject
+        {
+            private readonly ISyncObject form;
+            private readonly ConcurrentQueue<EventArgs> delivered;
+
+            public Recorder(ISyncObject form, ConcurrentQueue<EventArgs> delivered)
+            {
+                this.form = form;
+                this.delivered = delivered;
+            }
+
+            public void Synchronize(Delegate method, params object[] args)
+            {
+                delivered.Enqueue((EventArgs)args[1]);
+                form.Synchronize(method, args);
+            }
         }
 
         /// <summary>
