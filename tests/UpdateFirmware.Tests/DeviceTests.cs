@@ -94,7 +94,7 @@ namespace UpdateFirmware.Tests
             ApplicationArguments.Read(new[] { "-dev", Folder });
             var delivered = new ConcurrentQueue<EventArgs>();
 
-            var thread = new Thread(() =>
+            RunWindow(() =>
             {
                 using (var form = new MainForm())
                 {
@@ -118,11 +118,7 @@ namespace UpdateFirmware.Tests
                     timer.Start();
                     Application.Run(form);
                 }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the main window did not close");
+            }, "the main window did not close");
 
             var rebooted = delivered.OfType<AirBarDevice.AsyncEventArgs>().Single();
             Assert.Equal("0002", rebooted.Devices.Single().SerialNumber);

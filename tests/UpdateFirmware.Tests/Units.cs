@@ -47,6 +47,19 @@ namespace UpdateFirmware.Tests
             return null;
         }
 
+        /// <summary>
+        /// Runs a window on a thread of its own, as the program's UI thread, and waits until it
+        /// has closed.
+        /// </summary>
+        protected static void RunWindow(ThreadStart run, string failure)
+        {
+            var thread = new Thread(run);
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), failure);
+        }
+
         internal static AirBarDevice[] Load()
         {
             var outcome = new Outcome();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Threading;
 using UpdateFirmware;
 using Xunit;
 
@@ -36,17 +35,13 @@ namespace UpdateFirmware.Tests
             using (var binary = firmware.Extract())
             {
                 var devices = Load();
-                var thread = new Thread(() =>
+                RunWindow(() =>
                 {
                     using (var form = new ProgressForm(450, devices, binary))
                     {
                         form.ShowDialog();
                     }
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
-                Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the progress form did not close");
+                }, "the progress form did not close");
             }
 
             Assert.Equal(Bar15, Image("0001"));
