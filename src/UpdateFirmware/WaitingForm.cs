@@ -102,12 +102,9 @@ namespace UpdateFirmware
         /// </summary>
         private void StartValidateComponentsAsync(AirBarDevice device)
         {
-            EventHandler<AirBarDevice.ValidationEventArgs> handler = null;
-            EventHandler<AirBarDevice.AsyncEventArgs> handler2 = null;
-            EventHandler<AirBarDevice.ExceptionEventArgs> handler3 = null;
             AirBarDevice.Threads.AsyncValidateComponents(
                 device,
-                handler ?? (handler = new EventHandler<AirBarDevice.ValidationEventArgs>(delegate(object o, AirBarDevice.ValidationEventArgs e)
+                new EventHandler<AirBarDevice.ValidationEventArgs>(delegate(object o, AirBarDevice.ValidationEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     if (e.Result == AirBarDevice.ValidationResult.Success)
@@ -171,16 +168,16 @@ namespace UpdateFirmware
                         builder.Append(string.Format("\n\nBuses:\n Horizontal-->Vertical: {0}\n Vertical-->Horizontal: {1}", e.Direction ? "OK" : "FAIL", e.Opposite ? "OK" : "FAIL"));
                         this.ShowMessage(builder.ToString(), "Validate Devices", MessageBoxIcon.Hand);
                     }
-                })),
-                handler2 ?? (handler2 = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler3 ?? (handler3 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                }))
+                })
             );
         }
 
@@ -190,26 +187,23 @@ namespace UpdateFirmware
         /// </summary>
         private void StartReadingOtpMemoryAsync(AirBarDevice device)
         {
-            EventHandler<AirBarDevice.OtpEventArgs> handler = null;
-            EventHandler<AirBarDevice.AsyncEventArgs> handler2 = null;
-            EventHandler<AirBarDevice.ExceptionEventArgs> handler3 = null;
             AirBarDevice.Threads.Abort();
             AirBarDevice.Threads.AsyncReadOneTimeProgrammableMemory(
                 device, 
-                handler ?? (handler = new EventHandler<AirBarDevice.OtpEventArgs>(delegate(object o, AirBarDevice.OtpEventArgs e)
+                new EventHandler<AirBarDevice.OtpEventArgs>(delegate(object o, AirBarDevice.OtpEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(OtpString.FromBytes(e.Memory.Bytes, true).ToString(), "OTP Memory", MessageBoxIcon.Asterisk);
-                })),
-                handler2 ?? (handler2 = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler3 ?? (handler3 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                }))
+                })
             );
         }
 
@@ -218,82 +212,73 @@ namespace UpdateFirmware
         /// </summary>
         private void StartReloadAsync(AirBarDevice device)
         {
-            EventHandler<AirBarDevice.AsyncEventArgs> handler = null;
-            EventHandler<AirBarDevice.ExceptionEventArgs> handler2 = null;
             AirBarDevice.Threads.Abort();
             AirBarDevice.Threads.AsyncReload(
                 device,
-                handler ?? (handler = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
+                new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler2 ?? (handler2 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                }))
+                })
             );
         }
 
         private void StartLoadDevicesAsync(Action<IEnumerable<AirBarDevice>> callback)
         {
-            EventHandler<AirBarDevice.DevicesEventArgs> handler = null;
-            EventHandler<AirBarDevice.AsyncEventArgs> handler2 = null;
-            EventHandler<AirBarDevice.ExceptionEventArgs> handler3 = null;
             AirBarDevice.Threads.AsyncLoadDevices(
-                handler ?? (handler = new EventHandler<AirBarDevice.DevicesEventArgs>(delegate(object o, AirBarDevice.DevicesEventArgs e)
+                new EventHandler<AirBarDevice.DevicesEventArgs>(delegate(object o, AirBarDevice.DevicesEventArgs e)
                 {
                     // The callback hands over the list before the dialog is closed.
                     callback(e.Devices);
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler2 ?? (handler2 = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
                     callback(e.Devices);
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler3 ?? (handler3 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
                     callback(new AirBarDevice[0]);
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                }))
+                })
             );
         }
 
         private void StartEnterDfuAsync(IEnumerable<AirBarDevice> devices)
         {
-            EventHandler<AirBarDevice.AsyncEventArgs> handler = null;
-            EventHandler<AirBarDevice.ExceptionEventArgs> handler2 = null;
             AirBarDevice.Threads.AsyncEnterDfu(
                 devices,
-                handler ?? (handler = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
+                new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler2 ?? (handler2 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                }))
+                })
             );
         }
 
         private void StartLeaveDfuAsync(IEnumerable<AirBarDevice> devices)
         {
-            EventHandler<AirBarDevice.AsyncEventArgs> handler = null;
-            EventHandler<AirBarDevice.ExceptionEventArgs> handler2 = null;
             AirBarDevice.Threads.AsyncLeaveDfu(
                 devices,
-                handler ?? (handler = new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
+                new EventHandler<AirBarDevice.AsyncEventArgs>(delegate(object o, AirBarDevice.AsyncEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
-                })),
-                handler2 ?? (handler2 = new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
+                }),
+                new EventHandler<AirBarDevice.ExceptionEventArgs>(delegate(object o, AirBarDevice.ExceptionEventArgs e)
                 {
                     this.CloseForm(DialogResult.OK);
                     this.ShowMessage(e.Exception.Message, "Error", MessageBoxIcon.Hand);
-                }))
+                })
             );
         }
 
