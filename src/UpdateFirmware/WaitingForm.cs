@@ -114,7 +114,7 @@ namespace UpdateFirmware
                     else if (e.Result == AirBarDevice.ValidationResult.Fail)
                     {
                         StringBuilder builder = new StringBuilder();
-                        bool flag = true;
+                        bool noErrors = true;
                         builder.Append("Can't locate device.  Please reconnect and check power on Horizontal and Vertical buses.");
 
                         if (e.DeviceError != AirBarDevice.ValidationError.None)
@@ -130,7 +130,7 @@ namespace UpdateFirmware
                             {
                                 builder.Append("\n\nNo active device found.");
                             }
-                            flag = false;
+                            noErrors = false;
                         }
                         if (e.HomeError != AirBarDevice.ValidationError.None)
                         {
@@ -142,7 +142,7 @@ namespace UpdateFirmware
                             {
                                 builder.Append("\n\nNot active device on the Horizontal data bus.");
                             }
-                            flag = false;
+                            noErrors = false;
                         }
                         if (e.TailError != AirBarDevice.ValidationError.None)
                         {
@@ -154,11 +154,11 @@ namespace UpdateFirmware
                             {
                                 builder.Append("\n\nNot active device connected to the Vertical data bus.");
                             }
-                            flag = false;
+                            noErrors = false;
                         }
-                        // The flag is cleared by any device, Horizontal or Vertical error, and
+                        // noErrors is cleared by any device, Horizontal or Vertical error, and
                         // only then is the contact line added.
-                        if (!flag)
+                        if (!noErrors)
                         {
                             builder.Append("\n\nPlease contact Aldatro.");
                         }
