@@ -704,7 +704,7 @@ namespace UpdateFirmware
 
             public override string ToString()
             {
-                return Path.ToString();
+                return Path;
             }
         }
 
@@ -822,7 +822,7 @@ namespace UpdateFirmware
 
                 if (array.Length > 2)
                 {
-                    if (Version.TryParse(array[array.Length - 1].Trim(), out var result2))
+                    if (Version.TryParse(array[array.Length - 1].Trim(), out var version))
                     {
                         text = new StringBuilder(array[0]);
 
@@ -833,13 +833,13 @@ namespace UpdateFirmware
                         }
 
                         Hardware = new AirBarHardware(text.ToString(), array[array.Length - 2].Trim());
-                        Version = result2;
+                        Version = version;
                     }
                 }
-                else if (array.Length > 1 && (Version.TryParse(array[array.Length - 1].Trim(), out var result3)))
+                else if (array.Length > 1 && (Version.TryParse(array[array.Length - 1].Trim(), out var version)))
                 {
-                    Hardware = new AirBarHardware(array[0].ToString(), "");
-                    Version = result3;
+                    Hardware = new AirBarHardware(array[0], "");
+                    Version = version;
                 }
             }
 
