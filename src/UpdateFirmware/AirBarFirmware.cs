@@ -1494,13 +1494,13 @@ namespace UpdateFirmware
                         /// </summary>
                         private static bool TryParseIndices(string text, out AirBarDevice.IIndices result)
                         {
-                            var value = new List<int>();
+                            var indices = new List<int>();
 
                             foreach (var n in text.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                             {
                                 if (int.TryParse(n.Trim(), out int index) && (index >= 0))
                                 {
-                                    value.Add(index);
+                                    indices.Add(index);
                                 }
                                 else
                                 {
@@ -1510,7 +1510,7 @@ namespace UpdateFirmware
                                 }
                             }
 
-                            result = new AirBarDevice.ComponentInfo(value, new int[0]).Open;
+                            result = new AirBarDevice.ComponentInfo(indices, new int[0]).Open;
 
                             return true;
                         }
