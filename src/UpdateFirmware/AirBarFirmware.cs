@@ -83,9 +83,7 @@ namespace UpdateFirmware
 
             if (TryGetHardware(this, out thisHardware) && TryGetHardware(other, out otherHardware))
             {
-                result = AirBarHardware.CompareNameSize(thisHardware, otherHardware);
-
-                return result;
+                return AirBarHardware.CompareNameSize(thisHardware, otherHardware);
             }
 
             return string.Compare(Path, other.Path, StringComparison.CurrentCultureIgnoreCase);

@@ -77,14 +77,12 @@ namespace UpdateFirmware
 
         public bool EqualName(string name)
         {
-            int compare = CompareStrings(Name, name);
-            return compare == 0;
+            return CompareStrings(Name, name) == 0;
         }
 
         public bool EqualVersion(string version)
         {
-            int compare = CompareStrings(Version, version);
-            return compare == 0;
+            return CompareStrings(Version, version) == 0;
         }
 
         /// <summary>
@@ -96,20 +94,17 @@ namespace UpdateFirmware
             if (other == null)
                 return 1;
 
-            int compare = CompareStrings(text, other.text);
-            return compare;
+            return CompareStrings(text, other.text);
         }
 
         public bool Equals(AirBarHardware other)
         {
-            int compare = CompareTo(other);
-            return compare == 0;
+            return CompareTo(other) == 0;
         }
 
         public override bool Equals(object obj)
         {
-            AirBarHardware other = obj as AirBarHardware;
-            return Equals(other);
+            return Equals(obj as AirBarHardware);
         }
 
         /// <summary>
@@ -190,8 +185,7 @@ namespace UpdateFirmware
             if (result != 0)
                 return result;
 
-            result = CompareStrings(hardware1.Version, hardware2.Version);
-            return result;
+            return CompareStrings(hardware1.Version, hardware2.Version);
         }
 
         static AirBarHardware()
