@@ -841,11 +841,11 @@ namespace UpdateFirmware
             {
                 using (new DialogScope(this))
                 {
-                    AirBarDevice currentDeviceInfo = this.currentDeviceInfo;
+                    AirBarDevice device = this.currentDeviceInfo;
                     this.ClearCurrentDevice();
                     using (WaitingForm form = new WaitingForm(this.Width))
                     {
-                        form.StartReboot(this, currentDeviceInfo);
+                        form.StartReboot(this, device);
                     }
                 }
             }
