@@ -329,14 +329,7 @@ namespace UpdateFirmware
                 this.allEnterDfuMenuItem.Enabled = this.allEnterDfuMenuItem.Visible = false;
                 this.allLeaveDfuMenuItem.Enabled = this.allLeaveDfuMenuItem.Visible = false;
                 this.separator1MenuItem.Visible = false;
-                if (this.deviceCheckBoxes.Count == 1)
-                {
-                    this.UpdateCurrentDevice(this.deviceCheckBoxes[0].Device);
-                }
-                else
-                {
-                    this.UpdateCurrentDevice(null);
-                }
+                this.UpdateCurrentDevice(this.deviceCheckBoxes[0].Device);
             }
             else
             {
