@@ -1595,7 +1595,7 @@ namespace UpdateFirmware
                 /// </summary>
                 public VersionMaps(IEnumerable<AirBarFirmware> firmwares, AirBarFirmware baseFirmware)
                 {
-                    var version = new Version();
+                    var noVersion = new Version();
 
                     maps = new List<VersionMap>();
 
@@ -1603,7 +1603,7 @@ namespace UpdateFirmware
                     {
                         var dfu = firmware as DfuFile;
 
-                        if ((dfu != null) && (dfu.Version != version) && !dfu.Equals(baseFirmware))
+                        if ((dfu != null) && (dfu.Version != noVersion) && !dfu.Equals(baseFirmware))
                         {
                             var exists = false;
 
