@@ -630,18 +630,16 @@ namespace UpdateFirmware
 
         /// <summary>
         /// The indices of one kind of component (sources or sensors) that a component test found
-        /// open, and those it found shorted.
+        /// open. The shorted ones are taken too, but nothing reads them, so they are not kept.
         /// </summary>
         public sealed class ComponentInfo
         {
             public ComponentInfo(IEnumerable<int> open, IEnumerable<int> shorted)
             {
                 Open = new Indices(open);
-                Shorted = new Indices(shorted);
             }
 
             public IIndices Open { get; private set; }
-            public IIndices Shorted { get; private set; }
 
             private sealed class Indices : IIndices
             {
