@@ -396,7 +396,7 @@ namespace UpdateFirmware
 
             private static void Start<T>(AirBarDevice[] devices, Func<Work, T> run, EventHandler<T> result, EventHandler<AsyncEventArgs> completed, EventHandler<ExceptionEventArgs> exception) where T : EventArgs
             {
-                var work = new Work(devices, w => run(w), result, completed, exception);
+                var work = new Work(devices, run, result, completed, exception);
 
                 lock (sync)
                 {
