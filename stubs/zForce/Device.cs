@@ -38,7 +38,8 @@ namespace zForce
         }
 
         /// <summary>
-        /// Raised when a unit file is added, removed or changed in the folder.
+        /// Raised when a unit file is added, removed or changed in the folder. A new subscriber
+        /// moves the watch to the folder that ZFORCE_DEVICES names at that time.
         /// </summary>
         public static event EventHandler DevicesChanged
         {
@@ -48,8 +49,13 @@ namespace zForce
                 {
                     devicesChanged += value;
 
-                    if (watcher == null)
+                    if (watcher == null || watcher.Path != Environment.GetEnvironmentVariable(FolderVariable))
                     {
+                        if (watcher != null)
+                        {
+                            watcher.Dispose();
+                        }
+
                         watcher = Watch();
                     }
                 }
