@@ -300,7 +300,8 @@ namespace UpdateFirmware
 
         /// <summary>
         /// Marshalled in the same way as CloseForm, so the message box is owned by this form on its
-        /// own thread.
+        /// own thread. A result that arrives after the form was disposed, as the OTP button's read
+        /// does once the work it stopped has closed the form, is shown without an owner.
         /// </summary>
         private void ShowMessage(string message, string caption, MessageBoxIcon icon)
         {
@@ -310,7 +311,7 @@ namespace UpdateFirmware
             }
             else
             {
-                MessageBox.Show(this, message, caption, MessageBoxButtons.OK, icon);
+                MessageBox.Show(this.IsDisposed ? null : this, message, caption, MessageBoxButtons.OK, icon);
             }
         }
 

@@ -199,6 +199,61 @@ namespace UpdateFirmware.Tests
             Assert.Equal("No device found.", outcome.Wait<AirBarDevice.ExceptionEventArgs>("exception").Exception.Message);
         }
 
+        /// <summary>
+        /// Presses the OTP button of the dialog that Refresh opens while its scan is held, so the
+        /// dialog has closed before the OTP read's result arrives.
+        /// </summary>
+        [Fact]
+        public void OtpButtonOfTheWaitingDialogShowsTheMemoryAfterTheDialogHasClosed()
+        {
+            TwoUnits();
+            ApplicationArguments.Read(new[] { "-dev", Folder });
+            var gate = new Gate();
+            var shown = false;
+
+            RunWindow(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    var step = 0;
+                    var deadline = DateTime.Now.AddSeconds(30);
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += (sender, e) =>
+                    {
+                        var dialog = Application.OpenForms.OfType<WaitingForm>().FirstOrDefault();
+                        var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "OTP Memory");
+                        if (step == 0 && ((IList)Field(form, "deviceCheckBoxes")).Count == 2)
+                        {
+                            step = 1;
+                            gate.Form = form;
+                            AirBarDevice.Threads.SyncObject = gate;
+                            form.BeginInvoke(new Action(((ToolStripItem)Field(form, "refreshMenuItem")).PerformClick));
+                        }
+                        else if (step == 1 && dialog != null && gate.Entered.IsSet)
+                        {
+                            step = 2;
+                            ((Button)Field(dialog, "otpButton")).PerformClick();
+                            gate.Release.Set();
+                        }
+                        else if (box != null)
+                        {
+                            shown = true;
+                            box.DialogResult = DialogResult.OK;
+                        }
+                        else if (shown || DateTime.Now > deadline)
+                        {
+                            timer.Stop();
+                            form.Close();
+                        }
+                    };
+                    timer.Start();
+                    Application.Run(form);
+                }
+            }, "the main window did not close");
+
+            Assert.True(shown, "no OTP Memory box came up");
+        }
+
         [Fact]
         public void ANewUnitFileRaisesDevicesChanged()
         {
@@ -274,18 +329,27 @@ namespace UpdateFirmware.Tests
         }
 
         /// <summary>
-        /// Holds the first delivery until released, then delivers at once.
+        /// Holds the first delivery until released, then delivers at once, through Form when it
+        /// is set.
         /// </summary>
         private sealed class Gate : ISyncObject
         {
             public readonly ManualResetEventSlim Entered = new ManualResetEventSlim();
             public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+            public ISyncObject Form;
 
             public void Synchronize(Delegate method, params object[] args)
             {
                 Entered.Set();
                 Release.Wait();
-                method.DynamicInvoke(args);
+                if (Form != null)
+                {
+                    Form.Synchronize(method, args);
+                }
+                else
+                {
+                    method.DynamicInvoke(args);
+                }
             }
         }
     }
